@@ -14,7 +14,7 @@ namespace FilesToOracleUploader
         public static readonly string const_Path = ConfigurationManager.AppSettings["PathToSQL"];
 
         /// <summary>
-        /// Returns the LoadTime of each row the query yields. If the load reports errors, the list
+        /// Returns the CREATED_DATE of each row the query yields. If the load reports errors, the list
         /// is empty and error holds the message.
         /// </summary>
         public static List<DateTime> LoadDatesForPathFile(string query, OracleConnection con, out string error)
@@ -35,8 +35,8 @@ namespace FilesToOracleUploader
                 DateTime temp;
                 foreach (DataRow row in table.Rows)
                 {
-                    temp = table.GetValueDateTimeAnyRow(LoadersTable.ColName.LoadTime, row);
-                    // Rows whose LoadTime reads as DateTime.MinValue are skipped, so the list
+                    temp = table.GetValueDateTimeAnyRow(LoadersTable.ColName.CREATED_DATE, row);
+                    // Rows whose CREATED_DATE reads as DateTime.MinValue are skipped, so the list
                     // holds only real load times.
                     if (temp != DateTime.MinValue)
                     {

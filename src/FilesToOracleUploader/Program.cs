@@ -70,7 +70,7 @@ namespace FilesToOracleUploader
                 string written = ConfigurationManager.AppSettings["PathToLog"] + @"\error.txt";
                 if (File.Exists(written))
                 {
-                    if (errorBuilder.ToString().Replace("\r\n", "") != string.Empty)
+                    if (errorBuilder.ToString().Replace(Environment.NewLine, "") != string.Empty)
                     {
                         File.AppendAllText(written, DateTime.Now.ToString() + ":" + errorBuilder.ToString().Trim());
                     }

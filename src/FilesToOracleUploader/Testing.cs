@@ -49,7 +49,7 @@ namespace FilesToOracleUploader
         /// </summary>
         public bool isError { get
         {
-            return (errBuilder.ToString().Replace("\r\n", "") != string.Empty);
+            return (errBuilder.ToString().Replace(Environment.NewLine, "") != string.Empty);
         }  }
 
         public OracleConnection con;

@@ -47,9 +47,8 @@ namespace FilesToOracleUploader.Helper
             string fileArch = (dumpDir + (dumpDir.EndsWith("\\") ? "" : "\\")) + archiveName + ".zip";            
             try
             {
-                // The path is quoted so that a folder with spaces is passed to the process as one
-                // argument.
-                string file1 ="\"" + PathToArchivators +  @"\zip.exe"+ "\"";
+                // The program's path is given unquoted: a quoted FileName is not found under Mono.
+                string file1 = PathToArchivators +  @"\zip.exe";
                 foreach (string file in fileList)
                 {           
                     // Each file is added by a separate zip run into the same archive. -j drops

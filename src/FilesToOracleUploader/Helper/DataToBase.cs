@@ -155,7 +155,7 @@ namespace FilesToOracleUploader.Helper {
    						worksheetsCount = sheets.Count;
    						int num_r = 0;
    						for (int k = 1; k <= worksheetsCount; k++) {
-   							worksheet = workbook.Sheets[k];
+   							worksheet = (_Worksheet)workbook.Sheets[k];
    							range = worksheet.UsedRange;
    							try {
    								// SpecialCells can throw on some sheets; UsedRange counts are the
@@ -175,18 +175,18 @@ namespace FilesToOracleUploader.Helper {
    							cellValue = string.Empty;
    							int findrows = 0;
    							for(int i=1;i<=lastRow;i++) {
-   								Range getrange = worksheet.Range[worksheet.Cells[i,1], worksheet.Cells[i,usedcols]];
+   								Range getrange = worksheet.get_Range(worksheet.Cells[i,1], worksheet.Cells[i,usedcols]);
    								object[,] convobj = null;
    								try {
    									// A one-cell range returns a scalar rather than an array; it
    									// is wrapped into a 1-based [1,1] slot so the copy below works
    									// the same way.
-   									if(getrange.Value is object[,] || getrange.Value == null) {
-   										convobj = (object[,])getrange.Value;
+   									if(getrange.get_Value(Missing.Value) is object[,] || getrange.get_Value(Missing.Value) == null) {
+   										convobj = (object[,])getrange.get_Value(Missing.Value);
    									}
    									else {
    										convobj = new object[2,2];
-   										convobj[1, 1] = getrange.Value;
+   										convobj[1, 1] = getrange.get_Value(Missing.Value);
    									}
    								}
    								catch {
@@ -254,7 +254,9 @@ namespace FilesToOracleUploader.Helper {
    				finally {
    					if (workbook != null) {
    						workbook.Close(Missing.Value, Missing.Value, Missing.Value);;
-   						Marshal.ReleaseComObject(workbook);
+   						if (Marshal.IsComObject(workbook)) {
+   							Marshal.ReleaseComObject(workbook);
+   						}
    					}
    					// Runs even on error so no Excel process is left running; excelApp is null if
    					// Application creation failed.

@@ -1,0 +1,7 @@
+namespace Microsoft.Office.Interop.Excel
+{
+    public enum XlCellType
+    {
+        xlCellTypeLastCell = 11
+    }
+}

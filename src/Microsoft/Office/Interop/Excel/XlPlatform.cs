@@ -1,0 +1,7 @@
+namespace Microsoft.Office.Interop.Excel
+{
+    public enum XlPlatform
+    {
+        xlWindows = 2
+    }
+}
