@@ -410,6 +410,12 @@ namespace FilesToOracleUploader
 
                         if(isError == false)
                         {
+                            // The unpacked files are loaded under their names in the archive.
+                            foreach (string file in fileList)
+                            {
+                                fileNameDict[file] = Path.GetFileName(file);
+                            }
+
                             if (isTest)
                             {
                                 string err4 = FactoryConsole.UpdateLogMessage(this.Log_id, "Файлы разархивированны! Кол-во файлов: " + fileList.Count(), this.con);

@@ -94,7 +94,8 @@ namespace FilesToOracleUploader.Helper
         /// </summary>
         public string UnArchive()
         {
-            string outputdir = PathToArchivators + @"\unarchive" + Log_id;
+            // Path.Combine, not a backslash: Mono creates and deletes folders only by their own separator.
+            string outputdir = Path.Combine(PathToArchivators, "unarchive" + Log_id);
             string commandLine = loadT.GetValueStr(LoadersTable.ColName.COMMAND);
             string archiveType = loadT.GetValueStr(LoadersTable.ColName.ARCHIVATOR);
             try
