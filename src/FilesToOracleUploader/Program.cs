@@ -45,7 +45,7 @@ namespace FilesToOracleUploader
         {
             if (errorBuilder.ToString().Trim().Length > 0)
             {
-                string written = ConfigurationManager.AppSettings["PathToLog"] + @"\error.txt";
+                string written = Path.Combine(ConfigurationManager.AppSettings["PathToLog"], "error.txt");
                 if (File.Exists(written))
                 {
                     File.Delete(written);
@@ -67,7 +67,7 @@ namespace FilesToOracleUploader
             if (errorBuilder.ToString().Trim().Length > 0)
             {
                 StreamWriter schreiben;
-                string written = ConfigurationManager.AppSettings["PathToLog"] + @"\error.txt";
+                string written = Path.Combine(ConfigurationManager.AppSettings["PathToLog"], "error.txt");
                 if (File.Exists(written))
                 {
                     if (errorBuilder.ToString().Replace(Environment.NewLine, "") != string.Empty)
