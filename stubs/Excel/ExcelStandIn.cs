@@ -109,7 +109,7 @@ namespace ExcelStandIn
         public Range get_Range(object Cell1, object Cell2)
         {
             Range first = (Range)Cell1;
-            Range last = (Range)(Cell2 ?? Cell1);
+            Range last = (Range)Cell2;
             return new RangeStandIn(this, first.Row, first.Column, last.Row, last.Column);
         }
 
