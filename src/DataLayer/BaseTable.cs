@@ -69,15 +69,19 @@ namespace DataLayer
                             }
                         }
                     }
+                    int[] indexes = new int[reader.FieldCount];
+                    for (int i = 0; i < indexes.Length; i++)
+                    {
+                        indexes[i] = Columns.IndexOf(reader.GetName(i));
+                    }
                     while (reader.Read())
                     {
                         DataRow row = NewRow();
-                        for (int i = 0; i < reader.FieldCount; i++)
+                        for (int i = 0; i < indexes.Length; i++)
                         {
-                            int index = Columns.IndexOf(reader.GetName(i));
-                            if (index >= 0)
+                            if (indexes[i] >= 0)
                             {
-                                row[index] = reader.GetValue(i);
+                                row[indexes[i]] = reader.GetValue(i);
                             }
                         }
                         Rows.Add(row);

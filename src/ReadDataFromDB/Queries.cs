@@ -40,6 +40,10 @@ namespace ReadDataFromDB
             {
                 string file = Path.Combine(path, name + ".sql");
                 text = File.Exists(file) ? File.ReadAllText(file) : string.Empty;
+                if (text.Length > 0)
+                {
+                    texts[name] = text;
+                }
             }
             return text;
         }
