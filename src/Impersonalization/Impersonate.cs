@@ -14,11 +14,18 @@ namespace Impersonalization
             try
             {
                 // Windows' logon would check the password here. It is a sign-in service these
-                // machines lack, so the account is taken by its name and the password goes unchecked.
+                // machines lack, so the account is taken by its name and the password goes unchecked;
+                // an account the machine doesn't have is refused, as the logon would refuse it.
                 using (WindowsIdentity identity = new WindowsIdentity(userName))
-                using (identity.Impersonate())
                 {
-                    return func();
+                    if (string.IsNullOrEmpty(identity.Name))
+                    {
+                        return "Учетная запись " + userName + " не найдена";
+                    }
+                    using (identity.Impersonate())
+                    {
+                        return func();
+                    }
                 }
             }
             catch (Exception e)

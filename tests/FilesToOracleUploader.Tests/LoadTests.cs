@@ -102,11 +102,14 @@ namespace FilesToOracleUploader.Tests
             string dir = Db.Source("staging", "a.txt", "1\n");
             int refused = Db.Log(Db.Loader("refused", "PATH_DIR, PATH_FILE, EXEC_USER, PSWRD", dir, "*.txt", "nobody", Db.Encrypt("secret")));
             int allowed = Db.Log(Db.Loader("allowed", "PATH_DIR, PATH_FILE, EXEC_USER, PSWRD", dir, "*.txt", "root", Db.Encrypt("secret")));
+            int unknown = Db.Log(Db.Loader("unknown", "PATH_DIR, PATH_FILE, EXEC_USER, PSWRD", dir, "*.txt", "nosuchuser", Db.Encrypt("secret")));
 
             Db.Run(refused);
             Db.Run(allowed);
+            Db.Run(unknown);
 
             Assert.Contains("is denied", Db.Message(refused));
+            Assert.Contains("Ошибка: Учетная запись nosuchuser не найдена", Db.Message(unknown));
             Assert.Equal(new object[] { allowed }, Db.Rows("select distinct LOG_ID from utl_load_files_data").Single());
         }
 
