@@ -1,7 +1,8 @@
 #!/bin/sh
 # Starts the stand-in for the Oracle server: a PostgreSQL 15 cluster on 127.0.0.1:5433, run by the
 # postgres user, with the database ftou (user ftou) and the program's schema (SQL/Schema.sql).
-# Run it as root; a cluster that is already running, and a database that is there, are kept.
+# Run it as root; a cluster that is already running, and a database that is there, are kept. The lock
+# files of a server that no longer answers (its processes ended with a session) are removed.
 set -e
 export PGHOST=127.0.0.1 PGPORT=5433
 DATA=/var/tmp/FilesToOracleUploader-pg
@@ -11,7 +12,8 @@ if [ ! -f "$DATA/PG_VERSION" ]; then
     chown postgres "$DATA"
     runuser -u postgres -- initdb -D "$DATA" -A trust -E UTF8 > /dev/null
 fi
-if ! runuser -u postgres -- pg_ctl -D "$DATA" status > /dev/null 2>&1; then
+if ! pg_isready -q; then
+    rm -f "$DATA/postmaster.pid" /tmp/.s.PGSQL.5433.lock
     runuser -u postgres -- pg_ctl -D "$DATA" -o "-h 127.0.0.1 -p 5433 -k /tmp" -l "$DATA/server.log" -w start > /dev/null
 fi
 if [ -z "$(psql -U postgres -tAc "select 1 from pg_database where datname = 'ftou'")" ]; then
