@@ -93,15 +93,24 @@ namespace FilesToOracleUploader
             while (true)
             {
                 Testing tt = new Testing(guid);
-                tt.OpenCon(ConfigurationManager.AppSettings["conOracle"]);
-                if (!tt.isError)
+                // A pass that throws is written to error.txt like its other errors, and the next
+                // pass still comes.
+                try
                 {
-                    Scheduler SchLoaders = new Scheduler(tt.con, FactoryConsole.const_Path);
-                    SchLoaders.StartUploadAllWithSchdl(tt);
-                    if (SchLoaders.errorBuilder.ToString().Trim().Length > 0)
+                    tt.OpenCon(ConfigurationManager.AppSettings["conOracle"]);
+                    if (!tt.isError)
                     {
-                        SaveTxtLogAppend(SchLoaders.errorBuilder);
+                        Scheduler SchLoaders = new Scheduler(tt.con, FactoryConsole.const_Path);
+                        SchLoaders.StartUploadAllWithSchdl(tt);
+                        if (SchLoaders.errorBuilder.ToString().Trim().Length > 0)
+                        {
+                            SaveTxtLogAppend(SchLoaders.errorBuilder);
+                        }
                     }
+                }
+                catch (Exception e)
+                {
+                    tt.errBuilder.AppendLine(e.Message);
                 }
                 tt.CloseCon();
                 if (tt.errBuilder.ToString().Trim().Length > 0)

@@ -201,12 +201,11 @@ namespace FilesToOracleUploader
 
                     errBuilder.AppendLine(loadT.GetError());
 
-                    // One filled value is enough to enter. An empty counterpart makes
-                    // Convert.ToInt32 throw, and the outer catch then finishes the job.
+                    // One filled value is enough to enter; an empty counterpart counts as 0.
                     if (hour_interval.Length > 0 || minute_interval.Length > 0)
                     {
-                        int hours = Convert.ToInt32(hour_interval);
-                        int minutes = Convert.ToInt32(minute_interval);
+                        int hours = hour_interval.Length > 0 ? Convert.ToInt32(hour_interval) : 0;
+                        int minutes = minute_interval.Length > 0 ? Convert.ToInt32(minute_interval) : 0;
 
                         bool isWork = true;
                         TimeSpan interval = new TimeSpan(hours, minutes, 0);
@@ -378,16 +377,23 @@ namespace FilesToOracleUploader
                         // the dump and cleanup need the originals.
                         this.FillWorkDir_fileList();
 
+                        // In timed mode the caller finishes the job once, after its loop.
                         if(isError)
                         {
-                            this.FinishLoading(isTest, name);
+                            if (iswork == false)
+                            {
+                                this.FinishLoading(isTest, name);
+                            }
 
                             return;
                         }
                     }
                     else
                     {
-                        this.FinishLoading(isTest, name);
+                        if (iswork == false)
+                        {
+                            this.FinishLoading(isTest, name);
+                        }
                         return;
                     }
 
@@ -630,9 +636,12 @@ namespace FilesToOracleUploader
                             }
                         }
 
-                        var client = new System.Net.Mail.SmtpClient(server);
-                        client.Credentials = new NetworkCredential(userName, userPassword);
-                        client.Send(msg);
+                        using (msg)
+                        using (var client = new System.Net.Mail.SmtpClient(server))
+                        {
+                            client.Credentials = new NetworkCredential(userName, userPassword);
+                            client.Send(msg);
+                        }
                     }
                 }
                 catch(Exception err)
@@ -969,9 +978,9 @@ namespace FilesToOracleUploader
         }
 
         /// <summary>
-        /// Rescan for timed mode, using the folders and templates chosen by InitFileList. Without
-        /// dated folders it searches only the top level, unlike the first scan. With no matches
-        /// fileList stays null, which stayOnlyNewFiles turns into an empty list.
+        /// Rescan for timed mode, using the folders and templates chosen by InitFileList, searched
+        /// as the first scan searches them. With no matches fileList stays null or empty, which
+        /// stayOnlyNewFiles turns into an empty list.
         /// </summary>
         private string FillFileList()
         {
@@ -1009,13 +1018,22 @@ namespace FilesToOracleUploader
                     }
                 }
             }
-            else
+            else if (this.fileTemplatesWithDates == null)
             {
-                string[] existsFiles = Directory.GetFiles(Dir, FileTemplate, SearchOption.TopDirectoryOnly);
+                string[] existsFiles = Directory.GetFiles(Dir, FileTemplate, SearchOption.AllDirectories);
 
                 if (existsFiles.Length > 0)
                 {
                     this.fileList = existsFiles.ToList<string>();
+                }
+            }
+            else
+            {
+                this.fileList = new List<string>();
+
+                foreach (string template in this.fileTemplatesWithDates)
+                {
+                    this.fileList.AddRange(Directory.GetFiles(Dir, template, SearchOption.TopDirectoryOnly));
                 }
             }
             

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Data.OracleClient;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -57,12 +59,47 @@ namespace FilesToOracleUploader.Tests
             int log = Db.Log(Db.Loader("timed", "PATH_DIR, PATH_FILE, PROCEDURE_FOR_LOAD, HOUR_INTERVAL, MINUTE_INTERVAL",
                 dir, "*.txt", "after_load", 0, 1));
 
-            Thread arrival = new Thread(() => { Thread.Sleep(20000); File.WriteAllText(Path.Combine(dir, "b.txt"), "2\n3\n"); });
+            Thread arrival = new Thread(() =>
+            {
+                Thread.Sleep(20000);
+                File.WriteAllText(Path.Combine(dir, "b.txt"), "2\n3\n");
+                Directory.CreateDirectory(Path.Combine(dir, "sub"));
+                File.WriteAllText(Path.Combine(dir, "sub", "c.txt"), "4\n");
+            });
             arrival.Start();
             Db.Run(log);
 
-            Assert.Equal(3L, Db.Scalar("select count(*) from utl_load_files_data"));
-            Assert.Equal(new object[] { log, 3 }, Db.Rows("select * from proc_calls").Single());
+            Assert.Equal(4L, Db.Scalar("select count(*) from utl_load_files_data"));
+            Assert.Equal(new object[] { log, 4 }, Db.Rows("select * from proc_calls").Single());
+
+            // One interval alone is enough; the other counts as 0.
+            int hourOnly = Db.Log(Db.Loader("hour only", "PATH_DIR, PATH_FILE, PROCEDURE_FOR_LOAD, HOUR_INTERVAL", Db.Source("hour", "h.txt", "1\n"), "*.txt", "after_load", 0));
+            Db.Run(hourOnly);
+            Assert.Equal(new object[] { hourOnly, 1 }, Db.Rows("select * from proc_calls where LOG_ID = :p0", hourOnly).Single());
+        }
+
+        [Fact]
+        public void TimedRunRescansWithEveryDatedMask()
+        {
+            DateTime today = DateTime.Today;
+            string[] days = { today.AddDays(-2).ToString("yyyyMMdd"), today.AddDays(-1).ToString("yyyyMMdd") };
+            string dir = Db.Source("timed dated", "f_" + days[0] + "a.txt", "1\n", "f_" + days[1] + "a.txt", "2\n");
+            int log = Db.Log(Db.Loader("timed dated", "LOAD_DATE, PATH_DIR, PATH_FILE, FILE_TEMPLATEDATE1, FILE_TEMPLATEDATE2, FILE_TEMPLATEDATE3, " +
+                "FIND_PATH_FILE_DATE_FOR_WHERE, MINUTE_INTERVAL", "expres", dir, "f_[@FT@]*.txt", "yyyy", "MM", "dd",
+                "day equal current_date - 2 or day equal current_date - 1", 1));
+
+            Thread arrival = new Thread(() =>
+            {
+                Thread.Sleep(20000);
+                foreach (string day in days)
+                {
+                    File.WriteAllText(Path.Combine(dir, "f_" + day + "b.txt"), day + "\n");
+                }
+            });
+            arrival.Start();
+            Db.Run(log);
+
+            Assert.Equal(4L, Db.Scalar("select count(*) from utl_load_files_data"));
         }
 
         [Fact]
@@ -85,6 +122,7 @@ namespace FilesToOracleUploader.Tests
                     "FILE_TEXTBETWEEND1D2, FILE_TEXTBETWEEND2D3", "prevday", dir + "/prev", "f_[@FT@].txt", "dd", "MM", "yyyy", ".", ".")),
                 Db.Log(Db.Loader("expres", dated + "FIND_PATH_FILE_DATE_FOR_WHERE", "expres", dir + "/expres/[@DT@]", "*.txt",
                     "yyyy", "MM", "dd", "day equal current_date - 3 or day equal current_date - 2")),
+                Db.Log(Db.Loader("no formats", "LOAD_DATE, PATH_DIR, PATH_FILE", "today", dir + "/today/[@DT@]", "*.txt")),
             };
 
             foreach (int log in logs)
@@ -94,6 +132,7 @@ namespace FilesToOracleUploader.Tests
 
             Assert.Equal(new object[] { "p", "t", "y", "2", "3" },
                 Db.Rows("select FILE_DATA from utl_load_files_data order by LOG_ID, FILE_DATA").Select(r => r[0]).ToArray());
+            Assert.Contains("Ошибка: Такой директории не существует!", Db.Message(logs[4]));
         }
 
         [Fact]
@@ -111,6 +150,20 @@ namespace FilesToOracleUploader.Tests
             Assert.Contains("is denied", Db.Message(refused));
             Assert.Contains("Ошибка: Учетная запись nosuchuser не найдена", Db.Message(unknown));
             Assert.Equal(new object[] { allowed }, Db.Rows("select distinct LOG_ID from utl_load_files_data").Single());
+
+            // No user row: as the current identity. A failed lookup: nothing is copied, and it is said.
+            Helper.Scheduler.ClearWorkDir();
+            using (OracleConnection con = new OracleConnection(Db.Con))
+            {
+                Helper.MoveFiles failed = new Helper.MoveFiles();
+                Assert.NotEqual("", failed.Move(con, "allowed", new List<string> { Path.Combine(dir, "a.txt") }));
+                Assert.Null(failed.Dest_File_List);
+                con.Open();
+                Helper.MoveFiles noRow = new Helper.MoveFiles();
+                Assert.Equal("", noRow.Move(con, "no such loader", new List<string> { Path.Combine(dir, "a.txt") }));
+                Assert.Equal("1\n", File.ReadAllText(noRow.Dest_File_List.Single()));
+                Assert.Equal("ran", noRow.ImpersonateAction(con, "no such loader", () => "ran"));
+            }
         }
 
         [Fact]
@@ -128,6 +181,15 @@ namespace FilesToOracleUploader.Tests
                 "Second 1 x 42 ", "Данные 1 имя число дата", "Данные 2 alpha 1.5 03/07/2024 02:05:09 PM", "Данные 3   ", "Данные 4 beta 2 "
             }, Db.Rows("select SHEETNAME, NUM_ROW, COLUMN1, COLUMN2, COLUMN3 from utl_load_files_data_xml")
                 .Select(r => string.Join(" ", r)).OrderBy(r => r, StringComparer.Ordinal).ToArray());
+
+            // A cell too long for its column: the first such workbook ends the load.
+            string bad = Db.Source("excel bad");
+            File.Copy(Path.Combine(Db.Dir, "Data", "long.xlsx"), Path.Combine(bad, "bad1.xlsx"));
+            File.Copy(Path.Combine(Db.Dir, "Data", "long.xlsx"), Path.Combine(bad, "bad2.xlsx"));
+            int failed = Db.Log(Db.Loader("excel bad", "PATH_DIR, PATH_FILE, FILE_TEMPLATE", bad, "*.xlsx", "XLS"));
+            Db.Run(failed);
+            Assert.Contains("Ошибка", Db.Message(failed));
+            Assert.Equal(1L, Db.Scalar("select count(*) from load_info where LOG_ID = :p0", failed));
         }
 
         [Fact]

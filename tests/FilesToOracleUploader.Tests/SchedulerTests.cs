@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using FilesToOracleUploader.Helper;
 using Xunit;
 
@@ -55,6 +56,45 @@ namespace FilesToOracleUploader.Tests
             Assert.Equal(new[] { "daily" }, Started());
             Assert.Equal(new object[] { "Scheduler", 2 }, log);
             Assert.Equal(2L, Db.Scalar("select count(*) from utl_load_files_data"));
+        }
+
+        [Fact]
+        public void FailingLoaderLeavesTheNextOneOfItsPassAlone()
+        {
+            Db.Exec("insert into load_schedulers values (:p0, 'в день', '0', '1', null, null, null)",
+                Db.Loader("failing", "ISACTIVE, PATH_DIR, PATH_FILE", "true", "/nonexistent", "*.txt"));
+            Schedule("next", "true", "в день", "0", "1");
+
+            Pass();
+
+            Assert.Equal(new object[] { "next", 2 }, Db.Rows("select l.NAME, g.NUM_ROWS from load_log g join load_tables l on l.ID = g.TABNAME_ID " +
+                "where g.MESSAGE not like '%Ошибка%'").Single());
+        }
+
+        [Fact]
+        public void SchedulerGoesOnAfterAFailedPassAndHoldsALoaderWhoseLastFinishIsUnknown()
+        {
+            Schedule("daily", "true", "в день", "0", "1");
+            string folder = Db.Source("no work dir", "Log/keep", "");
+            Directory.CreateDirectory(Path.Combine(folder, "SQL"));
+            foreach (string file in Directory.GetFiles(Path.Combine(Db.Dir, "SQL")).Where(f => !f.EndsWith("GetLastFinishTime.sql")))
+            {
+                File.Copy(file, Path.Combine(folder, "SQL", Path.GetFileName(file)));
+            }
+
+            Process scheduler = Db.Program(folder, "");
+            Thread.Sleep(4000);
+            bool alive = !scheduler.HasExited;
+            Directory.CreateDirectory(Path.Combine(folder, "WorkDir"));
+            Thread.Sleep(7000);
+            if (!scheduler.HasExited)
+            {
+                scheduler.Kill();
+            }
+
+            Assert.True(alive);
+            Assert.Equal(0L, Db.Scalar("select count(*) from load_log"));
+            Assert.Contains("GetLastFinishTime", File.ReadAllText(Path.Combine(folder, "Log", "error.txt")));
         }
 
         [Fact]

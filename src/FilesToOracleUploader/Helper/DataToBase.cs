@@ -142,6 +142,7 @@ namespace FilesToOracleUploader.Helper {
    			Range range;
    			int usedcols, lastRow;
    			_Workbook workbook = null;
+   			OracleTransaction tran = null;
    			string cellValue = string.Empty;
 
    				try {
@@ -171,7 +172,7 @@ namespace FilesToOracleUploader.Helper {
    							// Adds the sheet's last used row, counted before any row is loaded, so
    							// it is not the number actually stored.
    							globalRows = globalRows + lastRow;
-   							OracleTransaction tran = con.BeginTransaction();
+   							tran = con.BeginTransaction();
    							cellValue = string.Empty;
    							int findrows = 0;
    							for(int i=1;i<=lastRow;i++) {
@@ -221,6 +222,7 @@ namespace FilesToOracleUploader.Helper {
    									
    									if(cellValue != string.Empty) {
    										tran.Rollback();
+   										tran = null;
    										errBuilder.AppendLine(cellValue);
    										break;
    									}
@@ -234,22 +236,32 @@ namespace FilesToOracleUploader.Helper {
    							}
    							if(cellValue == string.Empty) {
    								tran.Commit();
+   								tran = null;
    							}
    							else {
    								// has_data actually marks a failure here; it stops the remaining
-   								// sheets and keeps the success report below from being sent.
+   								// sheets and files and keeps the success report below from being
+   								// sent. The error is in errBuilder already.
    								has_data = true;
    								SaveAfterLoad(file, cellValue, num_r);
+   								cellValue = string.Empty;
    								break;
    							}
    						}
 						if(!has_data) {
 							SaveAfterLoad(file, string.Empty, num_r);
 						}
+						else {
+							break;
+						}
    					}
    				}
    				catch (System.Exception ex) {
    					cellValue = ex.Message;
+   					// A sheet's transaction still open is rolled back, not left pending.
+   					if (tran != null) {
+   						tran.Rollback();
+   					}
    				}
    				finally {
    					if (workbook != null) {
@@ -263,8 +275,8 @@ namespace FilesToOracleUploader.Helper {
    					excelApp.Quit();
    					excelApp = null;
 
-   					// cellValue holds the last loader error or the exception message; an empty
-   					// value adds a blank line, which the Trim check ignores.
+   					// cellValue holds the exception message; an empty value adds a blank line,
+   					// which the Trim check ignores.
    					errBuilder.AppendLine(cellValue);
    				}
    			

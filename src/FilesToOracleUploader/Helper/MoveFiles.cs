@@ -61,8 +61,8 @@ namespace FilesToOracleUploader.Helper
         }
 
         /// <summary>
-        /// Runs func as the stored user when a user and password are set, otherwise as the current
-        /// identity. The returned string is the error text.
+        /// Runs func as the stored user when a user and password are set, otherwise (also with no
+        /// user row) as the current identity. The returned string is the error text.
         /// </summary>
         public string ImpersonateAction(OracleConnection con, string name, Func<string> func)
         {
@@ -72,8 +72,7 @@ namespace FilesToOracleUploader.Helper
             {
                 Result = Result + str;
             }
-            // Rows[0] is read without a row-count check, unlike in Move.
-            if (Result == string.Empty)
+            if ((Result == string.Empty) && (exTable.Rows.Count > 0))
             {
                 object val = exTable.Rows[0][exTable.CN(LoadersTable.ColName.USER)];
                 object pswrdVal = exTable.Rows[0][exTable.CN(LoadersTable.ColName.PSWRD)];
@@ -94,7 +93,7 @@ namespace FilesToOracleUploader.Helper
             }
             else
             {
-                func();
+                Result = Result + func();
             }
             return Result;
         }
@@ -104,8 +103,8 @@ namespace FilesToOracleUploader.Helper
             string Result = string.Empty;
             this.fileList = FileList;
             string er = string.Empty;
-            // With lookup errors or no user row, nothing is copied and an empty string is
-            // returned.
+            // With lookup errors nothing is copied and they are returned; with no user row the
+            // files are copied as the current identity.
             LoadersTable exTable = FactoryConsole.GetExecuteUser(name, con);
             foreach (string str2 in exTable.errorList)
             {
@@ -129,6 +128,14 @@ namespace FilesToOracleUploader.Helper
                 {
                     Result = this.copyFiles();
                 }
+            }
+            else if (er == string.Empty)
+            {
+                Result = this.copyFiles();
+            }
+            else
+            {
+                Result = er;
             }
             return Result;
         }

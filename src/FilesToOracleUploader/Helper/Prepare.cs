@@ -87,9 +87,11 @@ namespace FilesToOracleUploader.Helper {
    									}
    								}
    							}
-   							// Throws if no date produced a path, for example when no date format
-   							// columns are set.
-   							fpath = itemsWithDates.Last();
+   							// No path when no date produced one, for example when no date format
+   							// columns are set: the caller finds no folder or file then.
+   							if(itemsWithDates.Count > 0) {
+   								fpath = itemsWithDates.Last();
+   							}
    						}
    					}
    				}

@@ -67,7 +67,10 @@ namespace FilesToOracleUploader.Helper
                 {
                     int id = Convert.ToInt32(val);
                     int LogId = this.SaveLog(id);
+                    string errorsBefore = tt.errBuilder.ToString();
+                    tt.errBuilder.Clear();
                     tt.RunLoad(LogId, false, false);
+                    tt.errBuilder.Insert(0, errorsBefore);
                 }
             }
         }
@@ -210,6 +213,7 @@ namespace FilesToOracleUploader.Helper
         /// <summary>
         /// Returns the earlier of the normal and the stuck finish time. When the normal finish is
         /// earlier, a previous run is taken as still running or failed and a warning is logged.
+        /// When they can't be read, the error is logged and now is returned, so the loader waits.
         /// </summary>
         private DateTime GetLastDateFinish(string name, out bool isLoaderChange)
         {
@@ -219,6 +223,11 @@ namespace FilesToOracleUploader.Helper
             rezTable.isAutoColumns = true;
             string error = string.Empty;
             FactoryConsole.LoadOne(rezTable,name, "v_name", OracleType.VarChar, "GetLastFinishTime", this.con, out error);
+            if (error != string.Empty)
+            {
+                this.errorBuilder.AppendLine(error);
+                return DateTime.Now;
+            }
             DateTime finish = rezTable.GetValueDateTime(LoadersTable.ColName.LOG_FINISH);
             DateTime finishStuck = rezTable.GetValueDateTime(LoadersTable.ColName.LOG_FINISH_STUCK);
             DateTime loaderDate = rezTable.GetValueDateTime(LoadersTable.ColName.DATE_CHANGE);
@@ -309,8 +318,13 @@ namespace FilesToOracleUploader.Helper
                     {
                         int id = Convert.ToInt32(val);
                         int logId = this.SaveLog(id);
+                        // Each loader starts with none of the errors of the loaders before it;
+                        // the pass keeps them all.
+                        string errorsBefore = tt.errBuilder.ToString();
+                        tt.errBuilder.Clear();
                         tt.RunLoad(logId, false, false);
                         tt.DeleteTempDir();
+                        tt.errBuilder.Insert(0, errorsBefore);
                     }
                 }
             }

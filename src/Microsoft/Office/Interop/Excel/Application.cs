@@ -8,6 +8,7 @@ namespace Microsoft.Office.Interop.Excel
     /// </summary>
     [ComImport]
     [Guid("000208D5-0000-0000-C000-000000000046")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     [CoClass(typeof(ExcelStandIn.ApplicationStandIn))]
     public interface Application
     {

@@ -4,6 +4,7 @@ namespace Microsoft.Office.Interop.Excel
 {
     [ComImport]
     [Guid("000208DA-0000-0000-C000-000000000046")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
     public interface _Workbook
     {
         [DispId(485)]
