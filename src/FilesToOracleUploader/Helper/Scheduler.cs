@@ -82,34 +82,33 @@ namespace FilesToOracleUploader.Helper
         private DayOfWeek makeDayOfWeekTypeVal(string val)
         {
             DayOfWeek dow = DayOfWeek.Monday;
-            string str = val;
-            if (str != null)
+            if (val != null)
             {
-                if (str == "пн.")
+                if (val == "пн.")
                 {
                     dow = DayOfWeek.Monday;
                 }
-                else if (str == "вт.")
+                else if (val == "вт.")
                 {
                     dow = DayOfWeek.Tuesday;
                 }
-                else if (str == "ср.")
+                else if (val == "ср.")
                 {
                     dow = DayOfWeek.Wednesday;
                 }
-                else if (str == "чт.")
+                else if (val == "чт.")
                 {
                     dow = DayOfWeek.Thursday;
                 }
-                else if (str == "пт.")
+                else if (val == "пт.")
                 {
                     dow = DayOfWeek.Friday;
                 }
-                else if (str == "сб.")
+                else if (val == "сб.")
                 {
                     dow = DayOfWeek.Saturday;
                 }
-                else if (str == "вс.")
+                else if (val == "вс.")
                 {
                     dow = DayOfWeek.Sunday;
                 }
@@ -124,13 +123,13 @@ namespace FilesToOracleUploader.Helper
         /// </summary>
         private DateTime GetWorksDay(int day)
         {
-            DateTime dt = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
-            DateTime dt2 = dt.AddDays(-1.0);
+            DateTime monthStart = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+            DateTime date = monthStart.AddDays(-1);
             int work_days = 0;
-            for (int i = 1; i < 0x1f; i++)
+            for (int i = 1; i < 31; i++)
             {
-                dt2 = dt2.AddDays(1.0);
-                if ((dt2.DayOfWeek != DayOfWeek.Sunday) && (dt2.DayOfWeek != DayOfWeek.Saturday))
+                date = date.AddDays(1);
+                if ((date.DayOfWeek != DayOfWeek.Sunday) && (date.DayOfWeek != DayOfWeek.Saturday))
                 {
                     work_days++;
                 }
@@ -139,7 +138,7 @@ namespace FilesToOracleUploader.Helper
                     break;
                 }
             }
-            return dt2;
+            return date;
         }
 
         /// <summary>
@@ -152,7 +151,7 @@ namespace FilesToOracleUploader.Helper
             bool isLoaderChange = false;
             DateTime LastDateFinish = this.GetLastDateFinish(name, out isLoaderChange);
             string date_string_param = this.loadT.GetValueStrAnyRow(LoadersTable.ColName.QUERY_DATE_LOAD, row);
-            string hour_type_param = this.loadT.GetValueStrAnyRow(LoadersTable.ColName.QUERY_DATE_LOAD_TYPE, row);
+            string date_type_param = this.loadT.GetValueStrAnyRow(LoadersTable.ColName.QUERY_DATE_LOAD_TYPE, row);
             string general_param = this.loadT.GetValueStrAnyRow(LoadersTable.ColName.QUERY_GENERAL_LOAD, row);
             bool thisValid = false;
             DateTime date = new DateTime(DateTime.Today.Year, DateTime.Today.Month, DateTime.Today.Day, hours, minutes, 0);
@@ -183,12 +182,12 @@ namespace FilesToOracleUploader.Helper
                 // working-day type counts calendar days from the 1st, so 1 means the 2nd of the
                 // month.
                 case "в месяц":
-                    if ((general_param.Length > 0) && (hour_type_param.Length > 0))
+                    if ((general_param.Length > 0) && (date_type_param.Length > 0))
                     {
                         // A non-numeric day number throws here; the caller catches it and logs it
                         // as a bad time.
                         int dayNumber = Convert.ToInt32(general_param);
-                        if (hour_type_param == "рабочий")
+                        if (date_type_param == "рабочий")
                         {
                             DateTime worksDay = this.GetWorksDay(dayNumber);
                             if ((DateTime.Today == worksDay) && (DateTime.Now >= date) && notDoneToday)
@@ -199,7 +198,7 @@ namespace FilesToOracleUploader.Helper
                         else
                         {
                             DateTime monthStart = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
-                            if ((DateTime.Today == monthStart.AddDays((double)dayNumber)) && (DateTime.Now >= date) && notDoneToday)
+                            if ((DateTime.Today == monthStart.AddDays(dayNumber)) && (DateTime.Now >= date) && notDoneToday)
                             {
                                 thisValid = true;
                             }
@@ -219,18 +218,18 @@ namespace FilesToOracleUploader.Helper
         {
             isLoaderChange = false;
             DateTime date = DateTime.MinValue;
-            LoadersTable rezTable = new LoadersTable();
-            rezTable.isAutoColumns = true;
+            LoadersTable finishTable = new LoadersTable();
+            finishTable.isAutoColumns = true;
             string error = string.Empty;
-            FactoryConsole.LoadOne(rezTable,name, "v_name", OracleType.VarChar, "GetLastFinishTime", this.con, out error);
+            FactoryConsole.LoadOne(finishTable,name, "v_name", OracleType.VarChar, "GetLastFinishTime", this.con, out error);
             if (error != string.Empty)
             {
                 this.errorBuilder.AppendLine(error);
                 return DateTime.Now;
             }
-            DateTime finish = rezTable.GetValueDateTime(LoadersTable.ColName.LOG_FINISH);
-            DateTime finishStuck = rezTable.GetValueDateTime(LoadersTable.ColName.LOG_FINISH_STUCK);
-            DateTime loaderDate = rezTable.GetValueDateTime(LoadersTable.ColName.DATE_CHANGE);
+            DateTime finish = finishTable.GetValueDateTime(LoadersTable.ColName.LOG_FINISH);
+            DateTime finishStuck = finishTable.GetValueDateTime(LoadersTable.ColName.LOG_FINISH_STUCK);
+            DateTime loaderDate = finishTable.GetValueDateTime(LoadersTable.ColName.DATE_CHANGE);
             if (finish < finishStuck)
             {
                 date = finish;
@@ -256,22 +255,22 @@ namespace FilesToOracleUploader.Helper
         {
             bool Result = false;
             object shdl_val = row[this.loadT.CN(LoadersTable.ColName.QUERY_NAME_LOAD)];
-            object shdl_dat = row[this.loadT.CN(LoadersTable.ColName.SHDL_HOURS)];
-            object shdl_dat_date = row[this.loadT.CN(LoadersTable.ColName.SHDL_MINUTES)];
+            object shdl_hours_val = row[this.loadT.CN(LoadersTable.ColName.SHDL_HOURS)];
+            object shdl_minutes_val = row[this.loadT.CN(LoadersTable.ColName.SHDL_MINUTES)];
             object name = row[this.loadT.CN(LoadersTable.ColName.NAME)];
-            if (!((name == DBNull.Value) || ((shdl_val == DBNull.Value) || ((shdl_dat == DBNull.Value) || (shdl_dat_date == DBNull.Value)))))
+            if (!((name == DBNull.Value) || ((shdl_val == DBNull.Value) || ((shdl_hours_val == DBNull.Value) || (shdl_minutes_val == DBNull.Value)))))
             {
                 string shdl_name = shdl_val.ToString();
-                string shdl_date = shdl_dat.ToString();
-                string shdl_hours = shdl_dat_date.ToString();
-                string his_name = name.ToString();
+                string shdl_hours = shdl_hours_val.ToString();
+                string shdl_minutes = shdl_minutes_val.ToString();
+                string loaderName = name.ToString();
                 try
                 {
-                    int hours = Convert.ToInt32(shdl_date);
-                    int minutes = Convert.ToInt32(shdl_hours);
+                    int hours = Convert.ToInt32(shdl_hours);
+                    int minutes = Convert.ToInt32(shdl_minutes);
                     if ((hours != 0) || (minutes != 0))
                     {
-                        Result = this.CheckShdlDate(shdl_name, hours, minutes, his_name, row);
+                        Result = this.CheckShdlDate(shdl_name, hours, minutes, loaderName, row);
                     }
                 }
                 catch (Exception e)
@@ -309,9 +308,9 @@ namespace FilesToOracleUploader.Helper
                 // The work folder is emptied before every row, including rows that will not run,
                 // so files never carry over from one loader to the next.
                 ClearWorkDir();
-                bool shdlChcek = this.CheckShdlDate(row);
+                bool shdlCheck = this.CheckShdlDate(row);
                 bool isActive = this.CheckIsActive(row);
-                if (shdlChcek && isActive)
+                if (shdlCheck && isActive)
                 {
                     object val = row[this.loadT.CN(LoadersTable.ColName.ID)];
                     if (val != DBNull.Value)
