@@ -113,12 +113,12 @@ namespace FilesToOracleUploader.Helper {
    		/// When a result callback exists the error is treated as handed off and an empty string is
    		/// returned.
    		/// </summary>
-   		string SaveAfterLoad(string file, string file_err_mes, int i) {
+   		string SaveAfterLoad(string file, string file_err_mes, int num_rows) {
    			if(updateLogFunc != null) {
-   				updateLogFunc("Файл - " + Path.GetFileName(file) + " записан. Кол-во строк - " + i);
+   				updateLogFunc("Файл - " + Path.GetFileName(file) + " записан. Кол-во строк - " + num_rows);
    			}
    			if(saveInfoAfterLoad != null) {
-   				saveInfoAfterLoad(Path.GetFileName(file), i, file_err_mes);
+   				saveInfoAfterLoad(Path.GetFileName(file), num_rows, file_err_mes);
    				file_err_mes = string.Empty;
    			}
    			return file_err_mes;
@@ -129,7 +129,7 @@ namespace FilesToOracleUploader.Helper {
    		/// </summary>
    		public bool LoadExcelFiles() {
    			globalRows = 0;
-   			bool has_data = false;
+   			bool has_error = false;
    			if(logT.Rows[0][logT.CN(LogTable.ColName.DATE_LOAD)] != DBNull.Value) {
    				if(Start_date == DateTime.MinValue) {
    					Start_date = Convert.ToDateTime(logT.Rows[0][logT.CN(LogTable.ColName.DATE_LOAD)]);
@@ -143,7 +143,7 @@ namespace FilesToOracleUploader.Helper {
    			int usedcols, lastRow;
    			_Workbook workbook = null;
    			OracleTransaction tran = null;
-   			string cellValue = string.Empty;
+   			string error = string.Empty;
 
    				try {
    					excelApp = new Application();
@@ -151,7 +151,7 @@ namespace FilesToOracleUploader.Helper {
    					excelApp.DisplayAlerts = false;
    					foreach(string file in fileList) {
    						// Opened read-only (third argument true).
-   						workbook = excelApp.Workbooks.Open(@file, 0, true, 5, string.Empty, string.Empty, false, XlPlatform.xlWindows, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
+   						workbook = excelApp.Workbooks.Open(file, 0, true, 5, string.Empty, string.Empty, false, XlPlatform.xlWindows, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
    						sheets = workbook.Sheets;
    						worksheetsCount = sheets.Count;
    						int num_r = 0;
@@ -173,25 +173,25 @@ namespace FilesToOracleUploader.Helper {
    							// it is not the number actually stored.
    							globalRows = globalRows + lastRow;
    							tran = con.BeginTransaction();
-   							cellValue = string.Empty;
-   							int findrows = 0;
+   							error = string.Empty;
+   							int emptyCells = 0;
    							for(int i=1;i<=lastRow;i++) {
-   								Range getrange = worksheet.get_Range(worksheet.Cells[i,1], worksheet.Cells[i,usedcols]);
+   								Range rowRange = worksheet.get_Range(worksheet.Cells[i,1], worksheet.Cells[i,usedcols]);
    								object[,] convobj = null;
    								try {
    									// A one-cell range returns a scalar rather than an array; it
    									// is wrapped into a 1-based [1,1] slot so the copy below works
    									// the same way.
-   									if(getrange.get_Value(Missing.Value) is object[,] || getrange.get_Value(Missing.Value) == null) {
-   										convobj = (object[,])getrange.get_Value(Missing.Value);
+   									if(rowRange.get_Value(Missing.Value) is object[,] || rowRange.get_Value(Missing.Value) == null) {
+   										convobj = (object[,])rowRange.get_Value(Missing.Value);
    									}
    									else {
    										convobj = new object[2,2];
-   										convobj[1, 1] = getrange.get_Value(Missing.Value);
+   										convobj[1, 1] = rowRange.get_Value(Missing.Value);
    									}
    								}
    								catch {
-   									convobj = (object[,])getrange.Value2;
+   									convobj = (object[,])rowRange.Value2;
    								}
    								if(convobj != null) {
    									num_r++;
@@ -203,52 +203,52 @@ namespace FilesToOracleUploader.Helper {
    										if(convobj[1,m] == null) {
    											// Counts consecutive empty cells across rows; any
    											// non-empty cell resets it.
-   											findrows++;
+   											emptyCells++;
    										}
    										else {
-   											findrows = 0;
+   											emptyCells = 0;
    										}
    									}
    									if(fileNameDict.ContainsKey(file)) {
    										// The loader receives the sheet row number i, not the
    										// count of loaded rows, so skipped empty rows keep their
    										// original numbering.
-   										cellValue = FactoryConsole.SaveUtl_Load_Files_Data_Xml(Log_id, fileNameDict[file], i, Start_date, worksheet.Name, con, tran,
+   										error = FactoryConsole.SaveUtl_Load_Files_Data_Xml(Log_id, fileNameDict[file], i, Start_date, worksheet.Name, con, tran,
    										objects);
    									}
    									else {
-   										cellValue = "Отсутвуют файлы в Словаре соотвествий файлов!";
+   										error = "Отсутвуют файлы в Словаре соотвествий файлов!";
    									}
    									
-   									if(cellValue != string.Empty) {
+   									if(error != string.Empty) {
    										tran.Rollback();
    										tran = null;
-   										errBuilder.AppendLine(cellValue);
+   										errBuilder.AppendLine(error);
    										break;
    									}
    								}
    								
    								// Stops scanning after 100000 empty cells in a row, so padded
    								// UsedRange areas are not read to the end.
-   								if(findrows >= 100000) {
+   								if(emptyCells >= 100000) {
    									break;
    								}
    							}
-   							if(cellValue == string.Empty) {
+   							if(error == string.Empty) {
    								tran.Commit();
    								tran = null;
    							}
    							else {
-   								// has_data actually marks a failure here; it stops the remaining
-   								// sheets and files and keeps the success report below from being
-   								// sent. The error is in errBuilder already.
-   								has_data = true;
-   								SaveAfterLoad(file, cellValue, num_r);
-   								cellValue = string.Empty;
+   								// has_error stops the remaining sheets and files and keeps the
+   								// success report below from being sent. The error is in
+   								// errBuilder already.
+   								has_error = true;
+   								SaveAfterLoad(file, error, num_r);
+   								error = string.Empty;
    								break;
    							}
    						}
-						if(!has_data) {
+						if(!has_error) {
 							SaveAfterLoad(file, string.Empty, num_r);
 						}
 						else {
@@ -257,7 +257,7 @@ namespace FilesToOracleUploader.Helper {
    					}
    				}
    				catch (System.Exception ex) {
-   					cellValue = ex.Message;
+   					error = ex.Message;
    					// A sheet's transaction still open is rolled back, not left pending.
    					if (tran != null) {
    						tran.Rollback();
@@ -265,7 +265,7 @@ namespace FilesToOracleUploader.Helper {
    				}
    				finally {
    					if (workbook != null) {
-   						workbook.Close(Missing.Value, Missing.Value, Missing.Value);;
+   						workbook.Close(Missing.Value, Missing.Value, Missing.Value);
    						if (Marshal.IsComObject(workbook)) {
    							Marshal.ReleaseComObject(workbook);
    						}
@@ -275,9 +275,9 @@ namespace FilesToOracleUploader.Helper {
    					excelApp.Quit();
    					excelApp = null;
 
-   					// cellValue holds the exception message; an empty value adds a blank line,
+   					// error holds the exception message; an empty value adds a blank line,
    					// which the Trim check ignores.
-   					errBuilder.AppendLine(cellValue);
+   					errBuilder.AppendLine(error);
    				}
    			
 
