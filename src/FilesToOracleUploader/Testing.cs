@@ -37,7 +37,7 @@ namespace FilesToOracleUploader
         private List<string> fileList;
         private List<string> archive_fileList;
         private List<string> workDir_fileList;
-        private List<string> dirrectoriesWithDates;
+        private List<string> directoriesWithDates;
         private List<string> fileTemplatesWithDates;
         public Dictionary<string, string> fileNameDict;
         private string Guid;
@@ -344,8 +344,7 @@ namespace FilesToOracleUploader
 
                     if (isTest)
                     {
-                        string err1 = FactoryConsole.UpdateLogMessage(this.Log_id, "Инициализация прошла успешно!", this.con);
-                        errBuilder.AppendLine(err1);
+                        errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Инициализация прошла успешно!", this.con));
                     }
 
                     Helper.MoveFiles mFiles = new Helper.MoveFiles();
@@ -359,8 +358,7 @@ namespace FilesToOracleUploader
                     {
                         if (isTest)
                         {
-                            string err2 = FactoryConsole.UpdateLogMessage(this.Log_id, "Найденно файлов: " + fileList.Count(), this.con);
-                            errBuilder.AppendLine(err2);
+                            errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Найденно файлов: " + fileList.Count(), this.con));
                         }
 
                         Helper.MoveFiles moveFiles = new Helper.MoveFiles();
@@ -405,8 +403,7 @@ namespace FilesToOracleUploader
                     {
                         if(isTest)
                         {
-                            string err3 = FactoryConsole.UpdateLogMessage(this.Log_id, "Файлы являются архивами. Разархивируем...", this.con);
-                            errBuilder.AppendLine(err3);
+                            errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Файлы являются архивами. Разархивируем...", this.con));
                         }
 
                         // The temporary unpack folder is remembered so DeleteTempDir can remove it
@@ -424,8 +421,7 @@ namespace FilesToOracleUploader
 
                             if (isTest)
                             {
-                                string err4 = FactoryConsole.UpdateLogMessage(this.Log_id, "Файлы разархивированны! Кол-во файлов: " + fileList.Count(), this.con);
-                                errBuilder.AppendLine(err4);
+                                errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Файлы разархивированны! Кол-во файлов: " + fileList.Count(), this.con));
                             }
                         }
                     }
@@ -435,8 +431,7 @@ namespace FilesToOracleUploader
                     {
                         if (isTest)
                         {
-                            string err5 = FactoryConsole.UpdateLogMessage(this.Log_id, "Пишем данные в базу...", this.con);
-                            errBuilder.AppendLine(err5);
+                            errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Пишем данные в базу...", this.con));
                         }
                     }
 
@@ -454,8 +449,7 @@ namespace FilesToOracleUploader
                     {
                         if (isTest)
                         {
-                            string err6 = FactoryConsole.UpdateLogMessage(this.Log_id, "Копируем файлы в dump...", this.con);
-                            errBuilder.AppendLine(err6);
+                            errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Копируем файлы в dump...", this.con));
                         }
 
                         this.copyFilesToDump();
@@ -563,8 +557,7 @@ namespace FilesToOracleUploader
                 //Выполняем sp
                 if (isTest)
                 {
-                    string err1 = FactoryConsole.UpdateLogMessage(this.Log_id, "Выполняем хранимую процедуру...", this.con);
-                    errBuilder.AppendLine(err1);
+                    errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Выполняем хранимую процедуру...", this.con));
                 }
 
                 errBuilder.AppendLine(FactoryConsole.ExecStoredProcedure(this.con, sp_name, this.Log_id));
@@ -584,16 +577,14 @@ namespace FilesToOracleUploader
 
             if (isTest)
             {
-                string err1 = FactoryConsole.UpdateLogMessage(this.Log_id, "Рассылаем уведомления об окончании загрузки...", this.con);
-                errBuilder.AppendLine(err1);
+                errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Рассылаем уведомления об окончании загрузки...", this.con));
             }
 
             string error = this.SendMails(name);
 
             if(error.Length > 0)
             {
-                string err1 = FactoryConsole.UpdateLogMessage(this.Log_id, "Ошибка: " + error, this.con);
-                errBuilder.AppendLine(err1);
+                errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Ошибка: " + error, this.con));
             }
             
             //Отрубаем загрузку
@@ -747,11 +738,9 @@ namespace FilesToOracleUploader
                     errBuilder, this.globalRows, null, this.SaveInfoAfterLoad);
             }
 
-            // DataToBase works on a running counter, so its totals are copied back for the final
-            // status.
             dataBase.fileNameDict = fileNameDict;
 
-            bool result = true;
+            bool isText = true;
 
             string fileMask;
 
@@ -761,25 +750,27 @@ namespace FilesToOracleUploader
 
                 if(fileMask != "TXT")
                 {
-                    result = false;
+                    isText = false;
                 }
             }
 
-            bool res = false;
+            bool result = false;
 
-            if (result)
+            if (isText)
             {
-                res = dataBase.LoadTextFiles();
+                result = dataBase.LoadTextFiles();
             }
             else
             {
-                res = dataBase.LoadExcelFiles();
+                result = dataBase.LoadExcelFiles();
             }
 
+            // DataToBase works on a running counter, so its totals are copied back for the final
+            // status.
             globalRows = dataBase.globalRows;
             Start_date = dataBase.Start_date;
 
-            return res;
+            return result;
         }
 
         /// <summary>
@@ -789,15 +780,15 @@ namespace FilesToOracleUploader
         private void copyFilesToDump()
         {
             Helper.Archive arch = new Helper.Archive(this.PathToArchivators, this.Log_id, this.workDir_fileList, errBuilder, this.loadT);
-            object fileNameObj = this.loadT.Rows[0][this.loadT.CN(DataLayer.LoadersTable.ColName.NAME)];
-            object startDateObj = this.logT.Rows[0][this.logT.CN(DataLayer.LogTable.ColName.DATE_END)];
+            object loaderNameObj = this.loadT.Rows[0][this.loadT.CN(DataLayer.LoadersTable.ColName.NAME)];
+            object dateEndObj = this.logT.Rows[0][this.logT.CN(DataLayer.LogTable.ColName.DATE_END)];
 
-            if (startDateObj != DBNull.Value)
+            if (dateEndObj != DBNull.Value)
             {
-                if (fileNameObj != DBNull.Value)
+                if (loaderNameObj != DBNull.Value)
                 {
                     ArchiveName = arch.AddToArchive(ConfigurationManager.AppSettings["PathToDump"],
-                            fileNameObj.ToString().Trim(), Convert.ToDateTime(startDateObj));
+                            loaderNameObj.ToString().Trim(), Convert.ToDateTime(dateEndObj));
 
                     string err = FactoryConsole.UpdateInfoAfterLoad(this.con, this.Guid, ArchiveName);
                     errBuilder.AppendLine(err);
@@ -919,8 +910,8 @@ namespace FilesToOracleUploader
         /// </summary>
         private void FillListWithDates(Helper.Prepare prep)
         {
-            this.dirrectoriesWithDates = new List<string>();
-            this.dirrectoriesWithDates.AddRange(prep.itemsWithDates);
+            this.directoriesWithDates = new List<string>();
+            this.directoriesWithDates.AddRange(prep.itemsWithDates);
 
             List<string> existsDirs = this.StayOnlyExistsDir();
             //Заполняем список файлов для копирования
@@ -963,13 +954,13 @@ namespace FilesToOracleUploader
         {
             List<string> resultList = new List<string>();
 
-            if (this.dirrectoriesWithDates != null && this.dirrectoriesWithDates.Count > 0)
+            if (this.directoriesWithDates != null && this.directoriesWithDates.Count > 0)
             {
-                foreach (var date in this.dirrectoriesWithDates)
+                foreach (var dir in this.directoriesWithDates)
                 {
-                    if (Directory.Exists(date))
+                    if (Directory.Exists(dir))
                     {
-                        resultList.Add(date);
+                        resultList.Add(dir);
                     }
                 }
             }
@@ -986,7 +977,7 @@ namespace FilesToOracleUploader
         {
             this.fileList = null;
 
-            if (this.dirrectoriesWithDates != null && this.dirrectoriesWithDates.Count > 0)
+            if (this.directoriesWithDates != null && this.directoriesWithDates.Count > 0)
             {
                 List<string> existsDirs = this.StayOnlyExistsDir();
                 //Заполняем список файлов для копирования
