@@ -20,7 +20,7 @@ namespace FilesToOracleUploader
             {
                 string GUID = Guid.NewGuid().ToString();
                 // With no arguments the scheduler loop runs and never returns. With one argument,
-                // that argument is parsed as a loader id and run once as a test.
+                // that argument is parsed as a log id and run once as a test.
                 if (args.Length < 1)
                 {
                     errorBuilderMain = LoadAll(GUID);
@@ -45,15 +45,15 @@ namespace FilesToOracleUploader
         {
             if (errorBuilder.ToString().Trim().Length > 0)
             {
-                string written = Path.Combine(ConfigurationManager.AppSettings["PathToLog"], "error.txt");
-                if (File.Exists(written))
+                string errorFile = Path.Combine(ConfigurationManager.AppSettings["PathToLog"], "error.txt");
+                if (File.Exists(errorFile))
                 {
-                    File.Delete(written);
+                    File.Delete(errorFile);
                 }
-                using (StreamWriter schreiben = File.CreateText(written))
+                using (StreamWriter writer = File.CreateText(errorFile))
                 {
-                    schreiben.Write(errorBuilder.ToString().Trim());
-                    schreiben.Close();
+                    writer.Write(errorBuilder.ToString().Trim());
+                    writer.Close();
                 }
             }
         }
@@ -66,27 +66,25 @@ namespace FilesToOracleUploader
         {
             if (errorBuilder.ToString().Trim().Length > 0)
             {
-                StreamWriter schreiben;
-                string written = Path.Combine(ConfigurationManager.AppSettings["PathToLog"], "error.txt");
-                if (File.Exists(written))
+                string errorFile = Path.Combine(ConfigurationManager.AppSettings["PathToLog"], "error.txt");
+                if (File.Exists(errorFile))
                 {
                     if (errorBuilder.ToString().Replace(Environment.NewLine, "") != string.Empty)
                     {
-                        File.AppendAllText(written, DateTime.Now.ToString() + ":" + errorBuilder.ToString().Trim());
+                        File.AppendAllText(errorFile, DateTime.Now.ToString() + ":" + errorBuilder.ToString().Trim());
                     }
                     return;
                 }
-                using (schreiben = File.CreateText(written))
+                using (StreamWriter writer = File.CreateText(errorFile))
                 {
-                    schreiben.Write(DateTime.Now.ToString() + ":" + errorBuilder.ToString().Trim());
-                    schreiben.Close();
+                    writer.Write(DateTime.Now.ToString() + ":" + errorBuilder.ToString().Trim());
+                    writer.Close();
                 }
             }
         }
 
         private static StringBuilder LoadAll(string guid)
         {
-            StringBuilder errorBuilder = new StringBuilder();
             // Each pass opens a fresh connection and scheduler, then waits 3 seconds before the
             // next pass. Because the schedule checks use the log times, a loader that is due runs
             // only once per period.
@@ -126,10 +124,8 @@ namespace FilesToOracleUploader
         private static StringBuilder LoadTest(string[] args, string guid)
         {
             Scheduler.ClearWorkDir();
-            StringBuilder errorBuilder = null;
-            string val = args[0];
             // A non-numeric argument throws; Main catches it and writes the message to the log.
-            int id = Convert.ToInt32(val);
+            int id = Convert.ToInt32(args[0]);
             Testing tt = new Testing(guid);
             tt.OpenCon(ConfigurationManager.AppSettings["conOracle"]);
             if (!tt.isError)
@@ -138,8 +134,7 @@ namespace FilesToOracleUploader
                 tt.DeleteTempDir();
             }
             tt.CloseCon();
-            errorBuilder = tt.errBuilder;
-            return errorBuilder;
+            return tt.errBuilder;
         }
     }
 }
