@@ -284,29 +284,29 @@ namespace FilesToOracleUploader
             par.Add(SQLCommands.addParam(OracleType.Number, num_row, "v_num_row"));
             par.Add(SQLCommands.addParam(OracleType.DateTime, load_date, "v_load_date"));
             par.Add(SQLCommands.addParam(OracleType.VarChar, sheetName, "v_sheetname"));
-            var entstr = "v_column";
+            var columnParam = "v_column";
             // Only valarr[1]..valarr[200] are bound to v_column1..v_column200, and valarr[0] is
             // never sent. With 5 elements this binds v_column1..v_column4; with 300 it stops at
             // v_column200.
-            var maxflorder = (valarr.Length - 1) > 200 ? 200 : (valarr.Length - 1);
-            for (int i = 1; i <= maxflorder; i++)
+            var lastColumn = (valarr.Length - 1) > 200 ? 200 : (valarr.Length - 1);
+            for (int i = 1; i <= lastColumn; i++)
             {                
                 if (valarr[i] is DateTime)
                 {
                     // A DateTime is sent as invariant text such as "03/07/2024 02:05:09 PM". "hh"
                     // is the 12-hour clock, so "tt" is what tells AM from PM.
                     var valstr = ((DateTime)valarr[i]).ToString("MM/dd/yyyy hh:mm:ss tt", System.Globalization.CultureInfo.InvariantCulture);
-                    par.Add(SQLCommands.addParam(OracleType.VarChar, valstr, entstr + i.ToString()));
+                    par.Add(SQLCommands.addParam(OracleType.VarChar, valstr, columnParam + i.ToString()));
                 }
                 else
-                    par.Add(SQLCommands.addParam(OracleType.VarChar, valarr[i], entstr + i.ToString()));
+                    par.Add(SQLCommands.addParam(OracleType.VarChar, valarr[i], columnParam + i.ToString()));
             }
             // The statement always gets all 200 v_column parameters. With 5 elements,
             // v_column5..v_column200 are bound as empty strings.
             if ((valarr.Length - 1) < 200)
                 for (int i = (valarr.Length); i <= 200; i++)
                 {
-                    par.Add(SQLCommands.addParam(OracleType.VarChar, "", entstr + i.ToString()));
+                    par.Add(SQLCommands.addParam(OracleType.VarChar, "", columnParam + i.ToString()));
                 }
 
             }

@@ -48,13 +48,13 @@ namespace FilesToOracleUploader.Helper
             try
             {
                 // The program's path is given unquoted: a quoted FileName is not found under Mono.
-                string file1 = PathToArchivators +  @"\zip.exe";
+                string zipPath = PathToArchivators +  @"\zip.exe";
                 foreach (string file in fileList)
                 {           
                     // Each file is added by a separate zip run into the same archive. -j drops
                     // folder paths, so files with the same name from different folders overwrite
                     // each other.
-                    Process proc = Process.Start(file1, " -j " + "\"" + fileArch + "\"" + " " + "\"" + file + "\"");
+                    Process proc = Process.Start(zipPath, " -j " + "\"" + fileArch + "\"" + " " + "\"" + file + "\"");
                     // Waiting for each run keeps two zip processes from writing the same archive
                     // at once.
                     proc.WaitForExit();
@@ -116,11 +116,11 @@ namespace FilesToOracleUploader.Helper
                     string archivatorName = getArchivatorFile(archiveType);
                     if (archivatorName != string.Empty)
                     {
-                        string zip = PathToArchivators + archivatorName;
+                        string archivatorPath = PathToArchivators + archivatorName;
                         foreach (string file in fileList)
                         {
                             string execLine = string.Format(commandLine, file, outputdir);
-                            Process proc = Process.Start(zip,execLine);
+                            Process proc = Process.Start(archivatorPath,execLine);
                             proc.WaitForExit();
                             proc.Close();
                         }

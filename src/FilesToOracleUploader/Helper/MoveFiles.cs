@@ -106,9 +106,9 @@ namespace FilesToOracleUploader.Helper
             // With lookup errors nothing is copied and they are returned; with no user row the
             // files are copied as the current identity.
             LoadersTable exTable = FactoryConsole.GetExecuteUser(name, con);
-            foreach (string str2 in exTable.errorList)
+            foreach (string str in exTable.errorList)
             {
-                er = er + str2;
+                er = er + str;
             }
             if ((er == string.Empty) && (exTable.Rows.Count > 0))
             {
@@ -122,7 +122,7 @@ namespace FilesToOracleUploader.Helper
                     {
                         pswrd = Encryptor.DecryptPassword(pswrd);
                     }
-                    Result = Impersonate.ImpersonateAction(user, pswrd, new Func<string>(this.copyFiles));
+                    Result = Impersonate.ImpersonateAction(user, pswrd, this.copyFiles);
                 }
                 else
                 {

@@ -63,7 +63,7 @@ namespace FilesToOracleUploader.Helper {
    				if(fpath.Contains(dateTemplate)) {
    					string b_template = BuildPathTemplate(dir_templatetextbetweend1d2,dir_templatetextbetweend2d3);
    					// Example: "C:\in\[@DT@]" with separators "-" and "-" becomes
-   					// "C:\in\{0}-{1}{2}"… more exactly "C:\in\{0}-{1}-{2}".
+   					// "C:\in\{0}-{1}-{2}".
    					fpath = fpath.Replace(dateTemplate,b_template);
    					
    					if(LDATE != DBNull.Value) {
@@ -73,8 +73,7 @@ namespace FilesToOracleUploader.Helper {
    							foreach(DateTime td in DAYS) {
    								
    								if(td != DateTime.MinValue) {
-   									string b_val = string.Empty;
-   									b_val = SetDateTemplate(dir_templatedate1, dir_templatedate2, dir_templatedate3);
+   									string b_val = SetDateTemplate(dir_templatedate1, dir_templatedate2, dir_templatedate3);
    									if(b_val != string.Empty) {
    										// The format is rebuilt as "p1.p2.p3" and split on '.',
    										// giving three parts. Example: "yyyy.MM.dd" gives 2024, 05

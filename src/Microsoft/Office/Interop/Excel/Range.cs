@@ -22,11 +22,11 @@ namespace Microsoft.Office.Interop.Excel
         int Row { [MethodImpl(MethodImplOptions.PreserveSig), DispId(257)] get; }
         [DispId(258)]
         Range Rows { [return: MarshalAs(UnmanagedType.Interface)][MethodImpl(MethodImplOptions.PreserveSig), DispId(258)] get; }
-        [DispId(0xf1)]
-        Range Columns { [return: MarshalAs(UnmanagedType.Interface)][MethodImpl(MethodImplOptions.PreserveSig), DispId(0xf1)] get; }
+        [DispId(241)]
+        Range Columns { [return: MarshalAs(UnmanagedType.Interface)][MethodImpl(MethodImplOptions.PreserveSig), DispId(241)] get; }
 
-        [DispId(0x76)]
-        int Count { [MethodImpl(MethodImplOptions.PreserveSig), DispId(0x76)] get; }
+        [DispId(118)]
+        int Count { [MethodImpl(MethodImplOptions.PreserveSig), DispId(118)] get; }
 
         /// <summary>
         /// DispId 0 is the default member. Row and column indexes are optional variants, 1-based in
