@@ -344,7 +344,7 @@ namespace FilesToOracleUploader
 
                     if (isTest)
                     {
-                        errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Инициализация прошла успешно!", this.con));
+                        this.updateLogFunc("Инициализация прошла успешно!");
                     }
 
                     Helper.MoveFiles mFiles = new Helper.MoveFiles();
@@ -358,7 +358,7 @@ namespace FilesToOracleUploader
                     {
                         if (isTest)
                         {
-                            errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Найденно файлов: " + fileList.Count(), this.con));
+                            this.updateLogFunc("Найденно файлов: " + fileList.Count());
                         }
 
                         Helper.MoveFiles moveFiles = new Helper.MoveFiles();
@@ -403,7 +403,7 @@ namespace FilesToOracleUploader
                     {
                         if(isTest)
                         {
-                            errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Файлы являются архивами. Разархивируем...", this.con));
+                            this.updateLogFunc("Файлы являются архивами. Разархивируем...");
                         }
 
                         // The temporary unpack folder is remembered so DeleteTempDir can remove it
@@ -421,7 +421,7 @@ namespace FilesToOracleUploader
 
                             if (isTest)
                             {
-                                errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Файлы разархивированны! Кол-во файлов: " + fileList.Count(), this.con));
+                                this.updateLogFunc("Файлы разархивированны! Кол-во файлов: " + fileList.Count());
                             }
                         }
                     }
@@ -431,7 +431,7 @@ namespace FilesToOracleUploader
                     {
                         if (isTest)
                         {
-                            errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Пишем данные в базу...", this.con));
+                            this.updateLogFunc("Пишем данные в базу...");
                         }
                     }
 
@@ -449,7 +449,7 @@ namespace FilesToOracleUploader
                     {
                         if (isTest)
                         {
-                            errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Копируем файлы в dump...", this.con));
+                            this.updateLogFunc("Копируем файлы в dump...");
                         }
 
                         this.copyFilesToDump();
@@ -557,7 +557,7 @@ namespace FilesToOracleUploader
                 //Выполняем sp
                 if (isTest)
                 {
-                    errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Выполняем хранимую процедуру...", this.con));
+                    this.updateLogFunc("Выполняем хранимую процедуру...");
                 }
 
                 errBuilder.AppendLine(FactoryConsole.ExecStoredProcedure(this.con, sp_name, this.Log_id));
@@ -577,14 +577,14 @@ namespace FilesToOracleUploader
 
             if (isTest)
             {
-                errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Рассылаем уведомления об окончании загрузки...", this.con));
+                this.updateLogFunc("Рассылаем уведомления об окончании загрузки...");
             }
 
             string error = this.SendMails(name);
 
             if(error.Length > 0)
             {
-                errBuilder.AppendLine(FactoryConsole.UpdateLogMessage(this.Log_id, "Ошибка: " + error, this.con));
+                this.updateLogFunc("Ошибка: " + error);
             }
             
             //Отрубаем загрузку
